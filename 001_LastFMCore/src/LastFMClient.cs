@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Text;
 
 namespace LastFM.Core
 {
     public class LastFMClient : IDisposable
     {
-        private const string host = "ws.audioscrobbler.com";
-        private const int port = 80;
+        private static readonly string host = ConfigurationManager.AppSettings["LastFM.Host"] ?? "ws.audioscrobbler.com";
+        private static readonly int port = int.Parse(ConfigurationManager.AppSettings["LastFM.Port"] ?? "80");
         private const string version = "0.0.1";
         private const string platform = "windowsce"; 
 
