@@ -122,6 +122,7 @@ namespace PocketLastFM.NET
 			// buttonSkip
 			// 
 			this.buttonSkip.BackColor = System.Drawing.Color.FromArgb(((byte)(0)), ((byte)(0)), ((byte)(64)));
+			this.buttonSkip.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Regular);
 			this.buttonSkip.ForeColor = System.Drawing.Color.Gainsboro;
 			this.buttonSkip.Location = new System.Drawing.Point(13, 70);
 			this.buttonSkip.Name = "buttonSkip";
@@ -133,6 +134,7 @@ namespace PocketLastFM.NET
 			// buttonStop
 			// 
 			this.buttonStop.BackColor = System.Drawing.Color.FromArgb(((byte)(0)), ((byte)(0)), ((byte)(64)));
+			this.buttonStop.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Regular);
 			this.buttonStop.ForeColor = System.Drawing.Color.Gainsboro;
 			this.buttonStop.Location = new System.Drawing.Point(13, 178);
 			this.buttonStop.Name = "buttonStop";
@@ -453,7 +455,7 @@ namespace PocketLastFM.NET
 				return;
 			}
 			
-			this.Invoke(new VoidDelegate(delegate
+			VoidDelegate streamingDelegate = new VoidDelegate(delegate
 			                             {
 			                             	try
 			                             	{
@@ -518,7 +520,18 @@ namespace PocketLastFM.NET
 			                             	catch
 			                             	{
 			                             	}
-			                             }));
+			                             });
+			
+			// The end of the station and an error are the player thread's last event; their handling
+			// joins that thread (StopPlaying), so the thread must not wait for it.
+			if (args.Buffer == null)
+			{
+				this.BeginInvoke(streamingDelegate);
+			}
+			else
+			{
+				this.Invoke(streamingDelegate);
+			}
 		}
 		
 		private void ChannelChangedCallback(object sender, LastFMAsync.ChannelChangedEventArgs args)
@@ -649,7 +662,11 @@ namespace PocketLastFM.NET
 		private void StopPlaying()
 		{
 			LastFMAsync.Instance.StopPlaying();
-			LastFMAsync.Instance.EndPlaying(0);
+			// the player thread may be waiting in Invoke for this thread: let its calls through until it ends
+			while (!LastFMAsync.Instance.EndPlaying(10))
+			{
+				Application.DoEvents();
+			}
 
 			MpaPlayerWrapper.Instance.Stop();
 		}
