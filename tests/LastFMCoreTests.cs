@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Drawing;
+using System.IO;
+using LastFM.Core;
+using Xunit;
+
+namespace PocketLastFM.Tests
+{
+	[Collection("Radio")]
+	public class LastFMAsyncTests : IDisposable
+	{
+		private BlockingCollection<EventArgs> events = new BlockingCollection<EventArgs>();
+
+		public LastFMAsyncTests()
+		{
+			LastFMAsync.Instance.ConnectedEvent += Add;
+			LastFMAsync.Instance.ChannelChangedEvent += Add;
+			LastFMAsync.Instance.TrackInfoEvent += Add;
+			LastFMAsync.Instance.StreamingEvent += Add;
+			LastFMAsync.Instance.AlbumImageEvent += Add;
+		}
+
+		public void Dispose()
+		{
+			LastFMAsync.Instance.StopPlaying();
+			LastFMAsync.Instance.EndPlaying(0);
+			LastFMAsync.Instance.ConnectedEvent -= Add;
+			LastFMAsync.Instance.ChannelChangedEvent -= Add;
+			LastFMAsync.Instance.TrackInfoEvent -= Add;
+			LastFMAsync.Instance.StreamingEvent -= Add;
+			LastFMAsync.Instance.AlbumImageEvent -= Add;
+		}
+
+		private void Add(object sender, EventArgs args)
+		{
+			events.Add(args);
+		}
+
+		private T Next<T>() where T : EventArgs
+		{
+			EventArgs args;
+			while (events.TryTake(out args, 20000))
+			{
+				if (args is T)
+				{
+					return (T)args;
+				}
+			}
+			throw new TimeoutException("No " + typeof(T).Name);
+		}
+
+		private void Connect(string password)
+		{
+			Assert.True(LastFMAsync.Instance.BeginConnect("alice", password));
+			Assert.True(LastFMAsync.Instance.EndConnect(20000));
+		}
+
+		[Fact]
+		public void LogsInAndRefusesAWrongPassword()
+		{
+			Connect("wonderland");
+			Assert.True(Next<LastFMAsync.ConnectedEventArgs>().Success);
+
+			Connect("rabbit");
+			LastFMAsync.ConnectedEventArgs failed = Next<LastFMAsync.ConnectedEventArgs>();
+			Assert.False(failed.Success);
+			Assert.Equal("last.fm could not log you in.", failed.Message);
+		}
+
+		[Fact]
+		public void ChangesToAnArtistStationButNotToAnUnknownName()
+		{
+			Connect("wonderland");
+			LastFMAsync.Instance.BeginChangeChannel(true, "The Sine Waves");
+			Assert.True(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
+
+			LastFMAsync.Instance.EndChangeChannel(20000);
+			LastFMAsync.Instance.BeginChangeChannel(false, "polka");
+			Assert.False(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
+		}
+
+		[Fact]
+		public void PlaysEveryTrackOfTheStationWholeThenSaysNoMoreTracks()
+		{
+			Connect("wonderland");
+			LastFMAsync.Instance.BeginChangeChannel(false, "classical");
+			Assert.True(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
+			Assert.True(LastFMAsync.Instance.BeginPlaying());
+
+			List<string> titles = new List<string>();
+			for (int i = 0; i < 2; i++)
+			{
+				LastFMAsync.TrackInfoEventArgs info = Next<LastFMAsync.TrackInfoEventArgs>();
+				Assert.Equal("classical+Tag+Radio", info.Channel);
+				Assert.Equal("Tuning Forks", info.Track.Creator);
+				titles.Add(info.Track.Title);
+				Assert.Equal(new FileInfo(Path.Combine(RadioFixture.DataPath, Path.GetFileName(info.Track.Location))).Length, info.TrackSize);
+
+				int streamed = 0;
+				while (streamed < info.TrackSize)
+				{
+					LastFMAsync.StreamingEventArgs chunk = Next<LastFMAsync.StreamingEventArgs>();
+					Assert.True(chunk.Success);
+					streamed += chunk.Size;
+				}
+				Assert.Equal(info.TrackSize, streamed);
+			}
+			Assert.Equal(new string[] { "Concert Pitch", "Fifty Five" }, titles);
+
+			LastFMAsync.StreamingEventArgs end = Next<LastFMAsync.StreamingEventArgs>();
+			Assert.True(end.Success);
+			Assert.Null(end.Buffer);
+			Assert.Equal("No more tracks", end.Message);
+		}
+
+		[Fact]
+		public void DownloadsAnAlbumCover()
+		{
+			Connect("wonderland");
+			LastFMAsync.Instance.BeginChangeChannel(true, "Dial Tone");
+			Next<LastFMAsync.ChannelChangedEventArgs>();
+			LastFMAsync.Instance.BeginPlaying();
+			Track track = Next<LastFMAsync.TrackInfoEventArgs>().Track;
+
+			Assert.True(LastFMAsync.Instance.BeginDownloadAlbumImage(track.Image));
+			LastFMAsync.AlbumImageEventArgs cover = Next<LastFMAsync.AlbumImageEventArgs>();
+			Assert.Equal("OK", cover.Message);
+			using (Bitmap image = new Bitmap(new MemoryStream(cover.ImageData)))
+			{
+				Assert.Equal(64, image.Width);
+			}
+		}
+	}
+
+	[Collection("Radio")]
+	public class LastFMClientTests
+	{
+		[Fact]
+		public void CommandsAreTakenForALiveSessionOnly()
+		{
+			using (LastFMClient client = new LastFMClient())
+			{
+				Assert.Throws<InvalidOperationException>(() => client.Command("love"));
+				Assert.True(client.Connect("bob", "builder"));
+				Assert.True(client.Command("love"));
+				Assert.False(client.Command("dance"));
+				Assert.Throws<InvalidOperationException>(() => client.GetData("http://localhost:" + ConfigurationManager.AppSettings["LastFM.Port"] + "/cover/missing.png", new byte[100]));
+			}
+		}
+
+		[Fact]
+		public void RingBufferKeepsTheOrderAcrossItsEndAndRefusesWhatDoesNotFit()
+		{
+			RingBuffer buffer = new RingBuffer(8);
+			byte[] data = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+			byte[] read = new byte[8];
+			Assert.True(buffer.Put(data, 0, 6, 0));
+			Assert.Equal(6, buffer.Get(read, 0, 6));
+			Assert.True(buffer.Put(data, 2, 8, 0));
+			Assert.Equal(100, buffer.LoadPercentage);
+			Assert.False(buffer.Put(data, 0, 1, 50));
+			Assert.Equal(8, buffer.Get(read, 0, 8));
+			Assert.Equal(new byte[] { 3, 4, 5, 6, 7, 8, 9, 10 }, read);
+		}
+
+		[Fact]
+		public void ResponsesKeepValuesWithAnEqualsSignAndPlaylistsMustBeXspf()
+		{
+			Dictionary<string, string> parsed = new HttpClient("localhost", 80).ParseResponse(new List<string> { "session=FAILED", "url=a?b=c", "session=OK" });
+			Assert.Equal("FAILED", parsed["session"]);
+			Assert.Equal("a?b=c", parsed["url"]);
+			Assert.Null(PlayList.ParseXSPF("<?xml version=\"1.0\"?>\n<playlist><title>x</title>"));
+		}
+	}
+}
