@@ -26,11 +26,11 @@ namespace PocketLastFM.Tests
 		}
 
 		// as FormMain enqueues a chunk
-		private void Enqueue(byte[] data)
+		private void Enqueue(byte[] data, int size)
 		{
-			for (int offset = 0; offset < data.Length; )
+			for (int offset = 0; offset < size; )
 			{
-				int enqueued = player.Enqueue(data, offset, Math.Min(2048, data.Length - offset));
+				int enqueued = player.Enqueue(data, offset, Math.Min(2048, size - offset));
 				Assert.True(enqueued >= 0);
 				offset += enqueued;
 				Thread.Sleep(5);
@@ -39,7 +39,8 @@ namespace PocketLastFM.Tests
 
 		private void PlayFor(int milliseconds)
 		{
-			Enqueue(mp3);
+			// 1.5 seconds of the tone
+			Enqueue(mp3, 12288);
 			for (int i = 0; i < 100 && !player.IsPlaying(); i++)
 			{
 				Thread.Sleep(50);

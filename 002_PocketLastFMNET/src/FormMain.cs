@@ -16,6 +16,10 @@ namespace PocketLastFM.NET
 			// The InitializeComponent() call is required for Windows Forms designer support.
 			//
 			InitializeComponent();
+			// Mono takes the menu out of the client area set above and then scrolls the status bar out of
+			// sight: the form keeps the client area of the device's screen, which it fits, with no scrolling
+			AutoScroll = false;
+			ClientSize = new Size(240, 268);
 		}
 
 
