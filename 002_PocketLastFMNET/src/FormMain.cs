@@ -293,6 +293,8 @@ namespace PocketLastFM.NET
 		private void FormMain_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			quit = true;
+			// Mono gives the menu to the window after Load, even when Load closed the form
+			Menu = null;
 			
 			LastFMAsync.Instance.ConnectedEvent -= new EventHandler<LastFM.Core.LastFMAsync.ConnectedEventArgs>(ConnectCallback);
 			LastFMAsync.Instance.StreamingEvent -= new EventHandler<LastFM.Core.LastFMAsync.StreamingEventArgs>(StreamingCallback);
@@ -461,6 +463,12 @@ namespace PocketLastFM.NET
 			
 			VoidDelegate streamingDelegate = new VoidDelegate(delegate
 			                             {
+			                             	// drop what was on its way when playing stopped
+			                             	if (!playing)
+			                             	{
+			                             		return;
+			                             	}
+			                             	
 			                             	try
 			                             	{
 			                             		if (args.Success)
@@ -553,6 +561,8 @@ namespace PocketLastFM.NET
 			                             		{
 			                             			if (LastFMAsync.Instance.BeginPlaying())
 			                             			{
+			                             				playing = true;
+			                             				
 			                             				statusBar.Text = statusBuffering;
 			                             				
 			                             				buttonSkip.Enabled = true;
@@ -665,6 +675,7 @@ namespace PocketLastFM.NET
 		
 		private void StopPlaying()
 		{
+			playing = false;
 			LastFMAsync.Instance.StopPlaying();
 			// the player thread may be waiting in Invoke for this thread: let its calls through until it ends
 			while (!LastFMAsync.Instance.EndPlaying(10))
@@ -704,6 +715,7 @@ namespace PocketLastFM.NET
 		
 		// Private data
 		private bool				quit;
+		private bool				playing;
 		
 		private ProgressBar progressBar_TrackProgress;
 		
