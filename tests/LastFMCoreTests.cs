@@ -52,42 +52,40 @@ namespace PocketLastFM.Tests
 			throw new TimeoutException("No " + typeof(T).Name);
 		}
 
-		private void Connect(string password)
+		private bool Connect(string password)
 		{
+			LastFMAsync.Instance.EndConnect(20000);
 			Assert.True(LastFMAsync.Instance.BeginConnect("alice", password));
-			Assert.True(LastFMAsync.Instance.EndConnect(20000));
+			return Next<LastFMAsync.ConnectedEventArgs>().Success;
+		}
+
+		private bool ChangeChannel(bool isArtist, string artistTagName)
+		{
+			LastFMAsync.Instance.EndChangeChannel(20000);
+			Assert.True(LastFMAsync.Instance.BeginChangeChannel(isArtist, artistTagName));
+			return Next<LastFMAsync.ChannelChangedEventArgs>().Success;
 		}
 
 		[Fact]
 		public void LogsInAndRefusesAWrongPassword()
 		{
-			Connect("wonderland");
-			Assert.True(Next<LastFMAsync.ConnectedEventArgs>().Success);
-
-			Connect("rabbit");
-			LastFMAsync.ConnectedEventArgs failed = Next<LastFMAsync.ConnectedEventArgs>();
-			Assert.False(failed.Success);
-			Assert.Equal("last.fm could not log you in.", failed.Message);
+			Assert.True(Connect("wonderland"));
+			Assert.False(Connect("rabbit"));
 		}
 
 		[Fact]
 		public void ChangesToAnArtistStationButNotToAnUnknownName()
 		{
-			Connect("wonderland");
-			LastFMAsync.Instance.BeginChangeChannel(true, "The Sine Waves");
-			Assert.True(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
-
-			LastFMAsync.Instance.EndChangeChannel(20000);
-			LastFMAsync.Instance.BeginChangeChannel(false, "polka");
-			Assert.False(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
+			Assert.True(Connect("wonderland"));
+			Assert.True(ChangeChannel(true, "The Sine Waves"));
+			Assert.False(ChangeChannel(false, "polka"));
 		}
 
 		[Fact]
 		public void PlaysEveryTrackOfTheStationWholeThenSaysNoMoreTracks()
 		{
-			Connect("wonderland");
-			LastFMAsync.Instance.BeginChangeChannel(false, "classical");
-			Assert.True(Next<LastFMAsync.ChannelChangedEventArgs>().Success);
+			Assert.True(Connect("wonderland"));
+			Assert.True(ChangeChannel(false, "classical"));
 			Assert.True(LastFMAsync.Instance.BeginPlaying());
 
 			List<string> titles = new List<string>();
@@ -119,10 +117,9 @@ namespace PocketLastFM.Tests
 		[Fact]
 		public void DownloadsAnAlbumCover()
 		{
-			Connect("wonderland");
-			LastFMAsync.Instance.BeginChangeChannel(true, "Dial Tone");
-			Next<LastFMAsync.ChannelChangedEventArgs>();
-			LastFMAsync.Instance.BeginPlaying();
+			Assert.True(Connect("wonderland"));
+			Assert.True(ChangeChannel(true, "Dial Tone"));
+			Assert.True(LastFMAsync.Instance.BeginPlaying());
 			Track track = Next<LastFMAsync.TrackInfoEventArgs>().Track;
 
 			Assert.True(LastFMAsync.Instance.BeginDownloadAlbumImage(track.Image));

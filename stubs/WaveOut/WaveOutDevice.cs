@@ -32,34 +32,31 @@ namespace WaveOut
 		{
 			if (wave != null)
 			{
-				lock (wave)
+				BinaryWriter writer = new BinaryWriter(wave);
+				if (dataSize == 0)
 				{
-					BinaryWriter writer = new BinaryWriter(wave);
-					if (dataSize == 0)
-					{
-						// the format of the first samples stands for the whole file
-						writer.Write(new char[] { 'R', 'I', 'F', 'F' });
-						writer.Write(0);
-						writer.Write(new char[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
-						writer.Write(16);
-						writer.Write((short)1);
-						writer.Write((short)channels);
-						writer.Write(sampleRate);
-						writer.Write(sampleRate * channels * 2);
-						writer.Write((short)(channels * 2));
-						writer.Write((short)16);
-						writer.Write(new char[] { 'd', 'a', 't', 'a' });
-						writer.Write(0);
-					}
-					wave.Seek(0, SeekOrigin.End);
-					writer.Write(pcm, 0, count);
-					dataSize += count;
-					wave.Seek(4, SeekOrigin.Begin);
-					writer.Write(headerSize - 8 + dataSize);
-					wave.Seek(headerSize - 4, SeekOrigin.Begin);
-					writer.Write(dataSize);
-					writer.Flush();
+					// the format of the first samples stands for the whole file
+					writer.Write(new char[] { 'R', 'I', 'F', 'F' });
+					writer.Write(0);
+					writer.Write(new char[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
+					writer.Write(16);
+					writer.Write((short)1);
+					writer.Write((short)channels);
+					writer.Write(sampleRate);
+					writer.Write(sampleRate * channels * 2);
+					writer.Write((short)(channels * 2));
+					writer.Write((short)16);
+					writer.Write(new char[] { 'd', 'a', 't', 'a' });
+					writer.Write(0);
 				}
+				wave.Seek(0, SeekOrigin.End);
+				writer.Write(pcm, 0, count);
+				dataSize += count;
+				wave.Seek(4, SeekOrigin.Begin);
+				writer.Write(headerSize - 8 + dataSize);
+				wave.Seek(headerSize - 4, SeekOrigin.Begin);
+				writer.Write(dataSize);
+				writer.Flush();
 			}
 
 			// the device plays one buffer after the other, each as long as its samples last
