@@ -4,6 +4,10 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using LastFM.Core;
 using Xunit;
 
@@ -115,6 +119,37 @@ namespace PocketLastFM.Tests
 		}
 
 		[Fact]
+		public void AStationChangedBetweenTwoTracksPlaysOnWithTheNewOne()
+		{
+			Assert.True(Connect("wonderland"));
+			Assert.True(ChangeChannel(false, "classical"));
+			int left = -1;
+			EventHandler<LastFMAsync.TrackInfoEventArgs> trackStarts = (sender, args) => left = left < 0 ? args.TrackSize : left;
+			// the caller changes the station when the first track has arrived whole
+			EventHandler<LastFMAsync.StreamingEventArgs> changeAtTheEnd = (sender, args) =>
+				{
+					if ((left -= args.Size) == 0)
+					{
+						LastFMAsync.Instance.BeginChangeChannel(false, "minimal");
+						LastFMAsync.Instance.EndChangeChannel(0);
+					}
+				};
+			LastFMAsync.Instance.TrackInfoEvent += trackStarts;
+			LastFMAsync.Instance.StreamingEvent += changeAtTheEnd;
+			try
+			{
+				Assert.True(LastFMAsync.Instance.BeginPlaying());
+				Assert.Equal("classical+Tag+Radio", Next<LastFMAsync.TrackInfoEventArgs>().Channel);
+				Assert.Equal("minimal+Tag+Radio", Next<LastFMAsync.TrackInfoEventArgs>().Channel);
+			}
+			finally
+			{
+				LastFMAsync.Instance.TrackInfoEvent -= trackStarts;
+				LastFMAsync.Instance.StreamingEvent -= changeAtTheEnd;
+			}
+		}
+
+		[Fact]
 		public void DownloadsAnAlbumCover()
 		{
 			Assert.True(Connect("wonderland"));
@@ -130,21 +165,84 @@ namespace PocketLastFM.Tests
 				Assert.Equal(64, image.Width);
 			}
 		}
+
+		[Fact]
+		public void ATrackThatTheServerCutsShortEndsAndTheNextPlaylistIsAsked()
+		{
+			TcpListener radio = new TcpListener(IPAddress.Loopback, 0);
+			radio.Start();
+			new Thread(() => ServeACutTrack(radio)) { IsBackground = true }.Start();
+
+			// a run of its own, whose config points LastFMClient at that radio
+			AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+			string config = File.ReadAllText(setup.ConfigurationFile).Replace(ConfigurationManager.AppSettings["LastFM.Port"], ((IPEndPoint)radio.LocalEndpoint).Port.ToString());
+			setup.ConfigurationFile = Path.Combine(Path.GetTempPath(), "PocketLastFM.Tests.cut.config");
+			File.WriteAllText(setup.ConfigurationFile, config);
+			AppDomain run = AppDomain.CreateDomain("LastFM.Core", null, setup);
+			run.DoCallBack(PlayTheCutTrack);
+			Assert.Equal("No more tracks", run.GetData("end"));
+			AppDomain.Unload(run);
+		}
+
+		// Announces more bytes of its one track than it sends before it hangs up; its second playlist is empty.
+		private static void ServeACutTrack(TcpListener radio)
+		{
+			for (int playlists = 0; ; )
+			{
+				using (TcpClient client = radio.AcceptTcpClient())
+				{
+					StreamReader reader = new StreamReader(client.GetStream());
+					string path = reader.ReadLine().Split(' ')[1];
+					while (reader.ReadLine().Length > 0)
+					{
+					}
+					string header = path == "/cut.mp3" ? "Content-Length: 100000\r\n" : "";
+					string body = "session=1\nstream_url=-\nbase_url=localhost\nbase_path=/radio\nresponse=OK\n";
+					if (path.StartsWith("/radio/xspf.php"))
+					{
+						string track = "<track><location>http://localhost:" + ((IPEndPoint)radio.LocalEndpoint).Port + "/cut.mp3</location></track>";
+						body = "<playlist><trackList>" + (playlists++ == 0 ? track : "") + "</trackList></playlist>\n";
+					}
+					byte[] response = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n" + header + "\r\n" + body);
+					client.GetStream().Write(response, 0, response.Length);
+				}
+			}
+		}
+
+		private static void PlayTheCutTrack()
+		{
+			BlockingCollection<string> ends = new BlockingCollection<string>();
+			LastFMAsync.Instance.StreamingEvent += (sender, args) => { if (args.Buffer == null) ends.Add(args.Message); };
+			LastFMAsync.Instance.BeginConnect("alice", "wonderland");
+			LastFMAsync.Instance.EndConnect(0);
+			LastFMAsync.Instance.BeginChangeChannel(true, "Cut");
+			LastFMAsync.Instance.EndChangeChannel(0);
+			LastFMAsync.Instance.BeginPlaying();
+			string end;
+			ends.TryTake(out end, 10000);
+			AppDomain.CurrentDomain.SetData("end", end);
+			LastFMAsync.Instance.StopPlaying();
+			LastFMAsync.Instance.EndPlaying(0);
+		}
 	}
 
 	[Collection("Radio")]
 	public class LastFMClientTests
 	{
 		[Fact]
-		public void CommandsAreTakenForALiveSessionOnly()
+		public void CommandsAreTakenForALiveSessionOnlyAndWhatIsNotThereIsRefused()
 		{
+			string radio = "http://localhost:" + ConfigurationManager.AppSettings["LastFM.Port"];
 			using (LastFMClient client = new LastFMClient())
 			{
 				Assert.Throws<InvalidOperationException>(() => client.Command("love"));
 				Assert.True(client.Connect("bob", "builder"));
 				Assert.True(client.Command("love"));
 				Assert.False(client.Command("dance"));
-				Assert.Throws<InvalidOperationException>(() => client.GetData("http://localhost:" + ConfigurationManager.AppSettings["LastFM.Port"] + "/cover/missing.png", new byte[100]));
+				Assert.Throws<InvalidOperationException>(() => client.GetData(radio + "/cover/missing.png", new byte[100]));
+				// a refused stream leaves the client free to stream the next
+				Assert.Throws<InvalidOperationException>(() => client.StartStreaming(radio + "/stream/missing.mp3"));
+				Assert.Equal(new FileInfo(Path.Combine(RadioFixture.DataPath, "t440.mp3")).Length, client.StartStreaming(radio + "/stream/t440.mp3"));
 			}
 		}
 
@@ -166,9 +264,10 @@ namespace PocketLastFM.Tests
 		[Fact]
 		public void ResponsesKeepValuesWithAnEqualsSignAndPlaylistsMustBeXspf()
 		{
-			Dictionary<string, string> parsed = new HttpClient("localhost", 80).ParseResponse(new List<string> { "session=FAILED", "url=a?b=c", "session=OK" });
+			Dictionary<string, string> parsed = new HttpClient("localhost", 80).ParseResponse(new List<string> { "session=FAILED", "url=a?b=c", "session=OK", "stream=s?a=1&b=2" });
 			Assert.Equal("FAILED", parsed["session"]);
 			Assert.Equal("a?b=c", parsed["url"]);
+			Assert.Equal("s?a=1&b=2", parsed["stream"]);
 			Assert.Null(PlayList.ParseXSPF("<?xml version=\"1.0\"?>\n<playlist><title>x</title>"));
 		}
 	}

@@ -141,7 +141,7 @@ namespace LastFM.Core
                 {
                     if (d.Length > 2)
                     {
-                        d[1] += "=" + d[2];
+                        d[1] = string.Join("=", d, 1, d.Length - 1);
                     }
                     parsedData.Add(d[0], d[1]);
                 }

@@ -241,8 +241,8 @@ namespace LastFM.Core
 				return false;
 
 			albumImageUrl = url;
-			// The lambda reads the shared albumImageUrl and albumImageData fields, so the handler
-			// receives the shared 100 KB buffer itself, not a copy sized to the count.
+			// The lambda reads the shared albumImageUrl and albumImageData fields; the handler
+			// receives a copy sized to the count.
 			imageDownloaderThread = new Thread(() =>
 				{
 					try
@@ -252,7 +252,9 @@ namespace LastFM.Core
 						if (count <= 0)
 							throw new InvalidOperationException("No image data arrived.");
 
-						OnAlbumImage(albumImageData, "OK");
+						byte[] imageData = new byte[count];
+						Array.Copy(albumImageData, imageData, count);
+						OnAlbumImage(imageData, "OK");
 					}
 					catch (Exception e)
 					{
@@ -275,45 +277,49 @@ namespace LastFM.Core
 				while (!quit && !stopPlaying)
 				{
 					// Refills when the playlist is empty; an empty or null reply ends playback
-					// with a successful "No more tracks" event.
-					while (playlist == null || playlist.Tracks.Count == 0)
+					// with a successful "No more tracks" event. A channel change may drop the
+					// field at any time, so this pass plays from its own reference.
+					PlayList current = playlist;
+					while (current == null || current.Tracks.Count == 0)
 					{
-						playlist = lastFM.GetPlaylist();
-						if (playlist == null || playlist.Tracks.Count == 0)
+						playlist = current = lastFM.GetPlaylist();
+						if (current == null || current.Tracks.Count == 0)
 						{
 							OnStreaming(true, "No more tracks", null, 0);
 							return;
 						}
 					}
 
-					while (playlist.Tracks.Count > 0)
+					while (current == playlist && current.Tracks.Count > 0)
 					{
 						if (quit || stopPlaying)
 							return;
 
-						Track track = playlist.Tracks[0];
+						Track track = current.Tracks[0];
 						// Removing the track before streaming means a failed or skipped track is
 						// never retried.
-						playlist.Tracks.RemoveAt(0);
+						current.Tracks.RemoveAt(0);
 
 						int trackSize = lastFM.StartStreaming(track.Location);
 						if(trackSize == 0)
 							return;
 
-						OnTrackInfo(track, playlist.Title, trackSize);
+						OnTrackInfo(track, current.Title, trackSize);
 
 						// Reset per track so a skip requested during the previous track does not
 						// cut this one short.
 						skipTrack = false;
 						int totalSize = 0;
-						// Ends when the byte count reaches the reported track size or a skip is
-						// requested; a zero count from GetStream only loops again.
+						// Ends when the byte count reaches the reported track size, a skip is
+						// requested or the server closes the stream (GetStream returns zero).
 						while (totalSize < trackSize && !skipTrack)
 						{
 							if (quit || stopPlaying)
 								return;
 
 							int count = lastFM.GetStream(streamBuffer, streamBuffer.Length);
+							if (count == 0)
+								break;
 							totalSize += count;
 
 							// The same streamBuffer is reused for every chunk, so handlers must

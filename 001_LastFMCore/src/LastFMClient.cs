@@ -198,6 +198,7 @@ namespace LastFM.Core
                 this.streamingHttpClient.HttpReqest(uri.PathAndQuery);
                 if (this.streamingHttpClient.StatusCode != 200)
                 {
+                    StopStreaming();
                     throw new InvalidOperationException("Could not start streaming!");
                 }
                 // parse header information and retrieve Content-Size
@@ -279,7 +280,7 @@ namespace LastFM.Core
                     }
                     offset += read;
                 }
-                return dataSize;
+                return offset;
             }
         }
 

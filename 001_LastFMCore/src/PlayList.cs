@@ -151,7 +151,7 @@ namespace LastFM.Core
                         case "attribution":
                             foreach (XmlNode attributionNode in node.ChildNodes)
                             {
-                                playList.attributions.Add(attributionNode.Name, attributionNode.InnerText);
+                                playList.attributions[attributionNode.Name] = attributionNode.InnerText;
                             }
                             break;
                         case "link":

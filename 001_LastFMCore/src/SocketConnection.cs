@@ -61,18 +61,32 @@ namespace LastFM.Core
                 }
                 // get host by name
                 IPHostEntry hostEntry = Dns.GetHostEntry(server);
+                Exception connectException = null;
                 // Finds a valid host name
                 foreach (IPAddress addr in hostEntry.AddressList)
                 {
                     IPEndPoint ipe = new IPEndPoint(addr, port);
                     Socket socket = new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                    SafeConnect(socket, ipe);
+                    try
+                    {
+                        SafeConnect(socket, ipe);
+                    }
+                    catch (Exception e)
+                    {
+                        connectException = e;
+                    }
 
                     if (socket.Connected)
                     {
                         s = socket;
                         break;
                     }
+                    socket.Close();
+                }
+                // no address took the connection: report why the last one failed
+                if (s == null && connectException != null)
+                {
+                    throw connectException;
                 }
             }
         }

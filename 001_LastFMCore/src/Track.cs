@@ -52,8 +52,8 @@ namespace LastFM.Core
 			try
 			{
 				Track track = new Track();
-				// Value of an element node is null, so Content stays null for element input.
-				track.content = root.Value;
+				// Value of an element node is null, so Content stays empty for element input.
+				track.content = root.Value ?? String.Empty;
 
 				// Unknown child names fall through the switch and are ignored; a repeated scalar
 				// element overwrites the earlier one.

@@ -346,10 +346,10 @@ namespace PocketLastFM.NET
 					}
 					else
 					{
-						statusBar.Text = statusConnected;
+						statusBar.Text = connected ? statusConnected : statusDisconnected;
 						
 						menuItem_SwitchUser.Enabled = true;
-						buttonStop.Enabled = true;
+						buttonStop.Enabled = connected;
 					}
 				}
 				
@@ -433,6 +433,7 @@ namespace PocketLastFM.NET
 			
 			this.Invoke(new VoidDelegate(delegate
 			                             {
+			                             	connected = args.Success;
 			                             	try
 			                             	{
 			                             		if (args.Success)
@@ -618,7 +619,9 @@ namespace PocketLastFM.NET
 			                             		progressBar_TrackProgress.Maximum = args.TrackSize;
 			                             		progressBar_TrackProgress.Value = 0;
 			                             		
+			                             		Image previous = pictureBox_AlbumImage.Image;
 			                             		pictureBox_AlbumImage.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox_AlbumImage.Image")));
+			                             		previous.Dispose();
 			                             		
 			                             		// only download the cover if the track has one
 			                             		if (args.Track.Image != null && args.Track.Image.Length > 0)
@@ -648,7 +651,9 @@ namespace PocketLastFM.NET
 			                             			using (System.IO.MemoryStream memStream = new System.IO.MemoryStream(args.ImageData))
 			                             			{
 			                             				Image img = new Bitmap(memStream);
+			                             				Image previous = pictureBox_AlbumImage.Image;
 			                             				pictureBox_AlbumImage.Image = img;
+			                             				previous.Dispose();
 			                             			}
 			                             		}
 			                             	}
@@ -668,7 +673,9 @@ namespace PocketLastFM.NET
 			label_Album.Text = defaultAlbum;
 			label_TrackTitle.Text = defaultTrack;
 			
+			Image previous = pictureBox_AlbumImage.Image;
 			pictureBox_AlbumImage.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox_AlbumImage.Image")));
+			previous.Dispose();
 			
 			progressBar_TrackProgress.Value = 0;
 		}
@@ -716,6 +723,7 @@ namespace PocketLastFM.NET
 		// Private data
 		private bool				quit;
 		private bool				playing;
+		private bool				connected;
 		
 		private ProgressBar progressBar_TrackProgress;
 		
