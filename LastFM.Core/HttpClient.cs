@@ -153,11 +153,11 @@ namespace LastFM.Core
         {
             try
             {
-                int fs = statusLine.IndexOf(' ');
-                int ss = statusLine.IndexOf(' ', fs + 1);
-                string code = statusLine.Substring(fs, ss - fs);
+                int firstSpace = statusLine.IndexOf(' ');
+                int secondSpace = statusLine.IndexOf(' ', firstSpace + 1);
+                string code = statusLine.Substring(firstSpace, secondSpace - firstSpace);
                 statusCode = int.Parse(code);
-                statusMessage = statusLine.Substring(ss + 1);
+                statusMessage = statusLine.Substring(secondSpace + 1);
             }
             catch
             {

@@ -49,7 +49,7 @@ namespace PocketLastFM.NET
 			this.mainMenu = new System.Windows.Forms.MainMenu();
 			this.menuItem_File = new System.Windows.Forms.MenuItem();
 			this.menuItem_SwitchUser = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItem_Separator = new System.Windows.Forms.MenuItem();
 			this.menuItem_Exit = new System.Windows.Forms.MenuItem();
 			this.menuItem_Help = new System.Windows.Forms.MenuItem();
 			this.menuItem_About = new System.Windows.Forms.MenuItem();
@@ -76,7 +76,7 @@ namespace PocketLastFM.NET
 			// menuItem_File
 			// 
 			this.menuItem_File.MenuItems.Add(this.menuItem_SwitchUser);
-			this.menuItem_File.MenuItems.Add(this.menuItem1);
+			this.menuItem_File.MenuItems.Add(this.menuItem_Separator);
 			this.menuItem_File.MenuItems.Add(this.menuItem_Exit);
 			this.menuItem_File.Text = "File";
 			// 
@@ -85,10 +85,10 @@ namespace PocketLastFM.NET
 			this.menuItem_SwitchUser.Text = "Switch user";
 			this.menuItem_SwitchUser.Click += new System.EventHandler(this.menuItem_SwitchUser_Click);
 			// 
-			// menuItem1
+			// menuItem_Separator
 			// 
-			this.menuItem1.Enabled = false;
-			this.menuItem1.Text = "-";
+			this.menuItem_Separator.Enabled = false;
+			this.menuItem_Separator.Text = "-";
 			// 
 			// menuItem_Exit
 			// 
@@ -706,7 +706,7 @@ namespace PocketLastFM.NET
 		private InputPanel			inputPanel;
 		private Label				label_Channel;
 		private StatusBar			statusBar;
-		private MenuItem			menuItem1;
+		private MenuItem			menuItem_Separator;
 		private Button				buttonSkip;
 		private Button				buttonStop;
 		private TrackBar			trackBarVolume;
