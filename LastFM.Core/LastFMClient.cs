@@ -117,7 +117,7 @@ namespace LastFM.Core
                     StringBuilder xspf = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n");
                     foreach (string responseLine in response)
                     {
-                        xspf.Append(string.Format("{0}\n", responseLine.ToString()));
+                        xspf.Append(string.Format("{0}\n", responseLine));
                     }
                     playList = PlayList.ParseXSPF(xspf.ToString());
                 }

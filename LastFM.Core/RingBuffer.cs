@@ -85,7 +85,7 @@ namespace LastFM.Core
                 if (freeSpace < size)
                 {
                     // Buffer is too full for us to blast data in now
-                    if ((long)(now - start) > timeout)
+                    if (now - start > timeout)
                     {
                         // We've timed out waiting for room in the buffer
                         return false;

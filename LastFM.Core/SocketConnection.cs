@@ -124,8 +124,7 @@ namespace LastFM.Core
                         lineBufferLoad = 0;
                         while (lineBufferLoad < lineBufferSize)
                         {
-                            SocketFlags flags = SocketFlags.None;
-                            int received = s.Receive(lineBuffer, lineBufferLoad, 1, flags);
+                            int received = s.Receive(lineBuffer, lineBufferLoad, 1, SocketFlags.None);
 
                             // no received data (end of stream) or received LF
                             if (received == 0 || lineBuffer[lineBufferLoad] == 10) 
